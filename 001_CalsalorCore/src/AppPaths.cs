@@ -21,7 +21,13 @@ namespace Calsalor.Core
         public static string SettingsFile => Path.Combine(DataDir, "ayarlar.json");
 
         /// <summary>Kullanıcının SID'i; alınamazsa kullanıcı adı.</summary>
-        public static string UserKey { get; } = WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName;
+        public static string UserKey { get; } = Sid() ?? Environment.UserName;
+
+        private static string Sid()
+        {
+            try { return WindowsIdentity.GetCurrent().User?.Value; }
+            catch (Exception) { return null; }
+        }
 
         private static string Ensure(string path)
         {

@@ -616,7 +616,7 @@ public sealed partial class Library : IDisposable
 
     // ----- Yardımcılar -----
 
-    static void WriteJson(string file, object data)
+    internal static void WriteJson(string file, object data)
     {
         try
         {

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Calsalor.Core;
-using Calsalor.Core.Announce;
+using static Calsalor.Core.Announce;
 using static Calsalor.Core.Manifest;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
