@@ -38,7 +38,7 @@ namespace Calsalor.Core
         /// <summary>En yeni başta.</summary>
         public static List<Entry> Recent(int n)
         {
-            lock (Gate) return _entries.OrderByDescending(e => e.At).Take(n).ToList();
+            lock (Gate) return Enumerable.Reverse(_entries).OrderByDescending(e => e.At).Take(n).ToList();
         }
 
         public static void Save()
