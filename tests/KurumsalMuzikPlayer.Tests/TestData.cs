@@ -39,7 +39,7 @@ namespace KurumsalMuzikPlayer.Tests
             Environment.SetEnvironmentVariable("CALSALOR_DATA_DIR", DataDir);
             Environment.SetEnvironmentVariable("CALSALOR_SUNUCU", "http://127.0.0.1:" + Port);
             Environment.SetEnvironmentVariable("CALSALOR_HIZ_KBPS", "1000000");
-            Environment.SetEnvironmentVariable("CALSALOR_SES_AYGITI", "alsa/null");
+            Environment.SetEnvironmentVariable("CALSALOR_SES_AYGITI", "null");
         }
 
         static string FindRepo()
