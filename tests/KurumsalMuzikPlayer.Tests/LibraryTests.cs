@@ -59,7 +59,7 @@ namespace KurumsalMuzikPlayer.Tests
                         var plain = Served(t, i);
                         Assert.Equal(plain, lib.ReadSegment(t, i));
                         var probe = plain.Take(64).ToArray();
-                        Assert.False(Enumerable.Range(0, file.Length - 64).Any(o => file[o] == probe[0] && file.Skip(o).Take(64).SequenceEqual(probe)));
+                        Assert.DoesNotContain(Enumerable.Range(0, file.Length - 64), o => file[o] == probe[0] && file.Skip(o).Take(64).SequenceEqual(probe));
                     }
                 }
             }
