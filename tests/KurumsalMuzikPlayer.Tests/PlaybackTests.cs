@@ -60,7 +60,7 @@ namespace KurumsalMuzikPlayer.Tests
                 var slotGenre = _d.Library.Current.Slots.OrderBy(x => x.Hour).Last(x => x.Hour <= Clock.Istanbul().Hour).Genre;
                 Assert.Equal("Çalıyor", (string)s["status"]);
                 Assert.Equal(_d.Library.Current.Genres.First(g => g.Slug == slotGenre).Name, (string)s["genre"]);
-                Assert.True(TestData.WaitFor(() => History.Recent(1)[0].Title == (string)p.Snapshot()["title"], 5000));
+                Assert.True(TestData.WaitFor(() => History.Recent(1).FirstOrDefault()?.Title == (string)p.Snapshot()["title"], 5000));
                 var queue = (List<PlayLog.Event>)typeof(PlayLog).GetField("_queue", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 Assert.Contains(queue, e => e.K == "m" && e.S == (string)s["title"]);
             }
