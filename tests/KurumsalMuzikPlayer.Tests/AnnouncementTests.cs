@@ -110,10 +110,10 @@ namespace KurumsalMuzikPlayer.Tests
             {
                 player.Start();
                 ann.Start();
-                Assert.True(TestData.WaitFor(() => (string)ann.Schedule()["next"] == Announce.MinuteLabel(minute), 10000));
+                Assert.True(TestData.WaitFor(() => ((string)ann.Schedule()["nextWhat"]).Contains("Plan D"), 10000));
                 Assert.True(TestData.WaitFor(() => File.Exists(Path.Combine(AnnDir, "kapanis.mp3")), 10000));
                 var schedule = ann.Schedule();
-                Assert.Contains("Plan D", (string)schedule["nextWhat"]);
+                Assert.Equal(Announce.MinuteLabel(minute), (string)schedule["next"]);
                 Assert.Contains(schedule["upcoming"], u => (string)u["title"] == "Yılbaşı indirimi");
 
                 Assert.True(TestData.WaitFor(() => (breakTitle = (string)player.Snapshot()["breakTitle"]) != null, 75000));
