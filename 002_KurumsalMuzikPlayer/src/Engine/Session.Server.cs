@@ -79,11 +79,11 @@ namespace KurumsalMuzikPlayer.Engine
                 }
                 Screen before, after;
                 long ends = (long?)b["serviceEndsAt"] ?? 0;
-                Clock.ServerSeen((long?)b["serverNow"] ?? 0);
-                Clock.ServiceEndsAt = ends;
                 lock (_gate)
                 {
                     if (_device == null || _device.Token != token) return;   // bu arada çıkış yapıldı
+                    Clock.ServerSeen((long?)b["serverNow"] ?? 0);
+                    Clock.ServiceEndsAt = ends;
                     before = Current;
                     _device.AccountName = (string)b["account"] ?? _device.AccountName;
                     _device.BranchName = (string)b["branch"] ?? _device.BranchName;
