@@ -63,7 +63,7 @@ namespace Calsalor.Core
                 // Checking only the oldest event is enough, because events are added in time
                 // order.
                 if (_queue.Count > Max || _queue[0].T < cutoff)
-                    _queue = _queue.Where(x => x.T >= cutoff).Skip(Math.Max(0, _queue.Count - Max)).ToList();
+                    _queue = _queue.Where(x => x.T >= cutoff).Reverse().Take(Max).Reverse().ToList();
                 // Her kayıtta diske yazmak yerine 5 sn sonra tek seferde kaydet.
                 if (_saveTimer == null) _saveTimer = new System.Threading.Timer(_ => SaveNow(), null, 5000, Timeout.Infinite);
             }
@@ -105,8 +105,11 @@ namespace Calsalor.Core
                 // again.
                 if (r.Status == 200 || r.Status == 400 || r.Status == 401)
                 {
+                    // Only the events that were sent are removed: meanwhile Add may have dropped
+                    // old ones from the front, or Clear may have emptied the queue.
+                    var sent = new HashSet<Event>(batch);
                     lock (Gate)
-                        _queue.RemoveRange(0, Math.Min(batch.Count, _queue.Count));
+                        _queue.RemoveAll(sent.Contains);
                     SaveNow();
                     if (r.Status == 400) Log.Warn("Yayın kaydı reddedildi (bozuk kayıt atlandı)");
                 }

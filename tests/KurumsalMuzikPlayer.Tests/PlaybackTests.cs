@@ -178,6 +178,21 @@ namespace KurumsalMuzikPlayer.Tests
             PlayLog.Flush();
             Assert.Equal(before + 1, server.Logs.Count);
             Assert.Empty(queue);
+
+            // A logout's Clear and a new song while a send waits at the server: only what was sent goes.
+            PlayLog.Song("Gönderilen", "Albüm", "Caz");
+            var gate = typeof(DealerServer).GetField("_gate", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
+            System.Threading.Tasks.Task send;
+            lock (gate)
+            {
+                send = System.Threading.Tasks.Task.Run(PlayLog.Flush);
+                System.Threading.Thread.Sleep(1000);
+                PlayLog.Clear();
+                PlayLog.Song("Yeni Şarkı", "Albüm", "Caz");
+            }
+            send.Wait();
+            Assert.Contains(server.Logs.Last(), e => (string)e["s"] == "Gönderilen");
+            Assert.Contains(queue, e => e.S == "Yeni Şarkı");
             PlayLog.StopSending();
         }
 
