@@ -24,7 +24,7 @@ namespace Calsalor.Core
 
         private Timer _refreshTimer, _tickTimer, _flushTimer;
         private volatile bool _stop;
-        private int _refreshing;
+        private int _refreshing, _flushing;
         private readonly object _gate = new object();
 
         /// <summary>Kuşak başlarken çalınacak anonslarla çağrılır.</summary>
@@ -142,11 +142,14 @@ namespace Calsalor.Core
         private void FlushPlays()
         {
             string token = _token();
-            List<Play> batch;
-            lock (_gate) batch = _pending.Take(2000).ToList();
-            if (token == null || batch.Count == 0) return;
+            // Tazeleme ile gecikmeli gönderim aynı anda gelirse ikincisi atlanır: aynı kayıtlar
+            // iki kez gönderilmez, ikinci silme de yeni kayıtlara dokunmaz.
+            if (token == null || Interlocked.Exchange(ref _flushing, 1) == 1) return;
             try
             {
+                List<Play> batch;
+                lock (_gate) batch = _pending.Take(2000).ToList();
+                if (batch.Count == 0) return;
                 var r = ServerApi.SendAsync(HttpMethod.Post, "/api/offline/announcements/played", token, new { plays = batch }).GetAwaiter().GetResult();
                 if (r.Status == 400) Log.Warn("Anons çalma kayıtları reddedildi (400): " + r.Error);
                 if (r.Status == 200 || r.Status == 400)
@@ -157,6 +160,7 @@ namespace Calsalor.Core
                     }
             }
             catch { }
+            finally { Interlocked.Exchange(ref _flushing, 0); }
         }
 
         private void Tick()
