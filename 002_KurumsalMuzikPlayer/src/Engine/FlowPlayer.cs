@@ -86,9 +86,13 @@ namespace KurumsalMuzikPlayer.Engine
                 StartMpv(true);
                 StartMpv(false);
                 // Decisions run every 2 s starting now. The watchdog waits 10 s first so mpv has
-                // time to start.
-                _tick = new System.Threading.Timer(delegate { Tick(); }, null, 0, 2000);
-                _watchdog = new System.Threading.Timer(delegate { var a = Watchdog(); }, null, 10000, 10000);
+                // time to start. A Stop that came meanwhile found no timers, so none are made.
+                lock (_gate)
+                {
+                    if (!_running) return;
+                    _tick = new System.Threading.Timer(delegate { Tick(); }, null, 0, 2000);
+                    _watchdog = new System.Threading.Timer(delegate { var a = Watchdog(); }, null, 10000, 10000);
+                }
             });
         }
 
@@ -146,7 +150,11 @@ namespace KurumsalMuzikPlayer.Engine
                 }
                 c.Start(args);
                 if (music) c.Observe(1, "playlist-pos");
-                lock (_gate) { if (music) _music = c; else _ann = c; }
+                // A Stop that came while mpv was starting found no client to stop, so it is
+                // stopped here.
+                bool keep;
+                lock (_gate) { keep = _running; if (keep) { if (music) _music = c; else _ann = c; } }
+                if (!keep) { c.Stop(); return; }
                 // A fresh mpv process has an empty playlist. Clearing the key makes the next Tick
                 // load a list into it.
                 if (music) _loadedKey = "";
@@ -406,8 +414,9 @@ namespace KurumsalMuzikPlayer.Engine
             var paused = await m.GetAsync("pause", 3000).ConfigureAwait(false);
             if (paused != null && paused.Type == JTokenType.Boolean && (bool)paused)
             {
-                // bizim istemediğimiz duraklama — aç
-                m.Set("pause", false);
+                // bizim istemediğimiz duraklama — aç; yanıt beklenirken kuşak ya da personel
+                // duraklatması başladıysa dokunma
+                if (!_paused && _breakTitle == null) m.Set("pause", false);
                 return;
             }
             var pos = await m.GetAsync("time-pos", 3000).ConfigureAwait(false);
