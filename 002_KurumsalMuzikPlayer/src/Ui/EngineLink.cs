@@ -22,6 +22,7 @@ namespace KurumsalMuzikPlayer.Ui
 
         LineChannel _channel;
         volatile bool _closing;
+        readonly object _gate = new object();
 
         public event Action<JObject> MessageReceived;
         public event Action<bool> ConnectionChanged;
@@ -85,8 +86,12 @@ namespace KurumsalMuzikPlayer.Ui
 
                 channel.Send(new JObject { ["t"] = "hello", ["role"] = "ui", ["pid"] = System.Diagnostics.Process.GetCurrentProcess().Id });
                 // Published only after the hello is sent, so Send from other threads cannot go out
-                // ahead of it.
-                _channel = channel;
+                // ahead of it. A Close that came before it found no channel, so it is closed here.
+                lock (_gate)
+                {
+                    _channel = channel;
+                    if (_closing) channel.Close();
+                }
                 Log.Info("Motora bağlandı");
                 ConnectionChanged?.Invoke(true);
 
@@ -108,7 +113,7 @@ namespace KurumsalMuzikPlayer.Ui
 
         public void Close()
         {
-            _closing = true;
+            lock (_gate) _closing = true;
             _channel?.Close();
         }
     }
