@@ -62,7 +62,8 @@ namespace KurumsalMuzikPlayer.Tests
                 Assert.Equal(_d.Library.Current.Genres.First(g => g.Slug == slotGenre).Name, (string)s["genre"]);
                 Assert.True(TestData.WaitFor(() => History.Recent(1).FirstOrDefault()?.Title == (string)p.Snapshot()["title"], 5000));
                 var queue = (List<PlayLog.Event>)typeof(PlayLog).GetField("_queue", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                Assert.Contains(queue, e => e.K == "m" && e.S == (string)s["title"]);
+                // the song goes to the play log just after the history row is written
+                Assert.True(TestData.WaitFor(() => queue.ToArray().Any(e => e.K == "m" && e.S == (string)s["title"]), 3000));
             }
             finally { p.Stop(); }
         }
