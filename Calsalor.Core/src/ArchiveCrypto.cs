@@ -22,11 +22,11 @@ namespace Calsalor.Core
                 {
                     // Anahtar akışı 4 KiB'lık parçalar halinde üretilir.
                     const int BLOK = 4096;
-                    var feed = new byte[BLOK]; int feedLen = 0;
+                    var feed = new byte[BLOK]; int done = 0;
                     var stream = new byte[BLOK];
-                    while (feedLen < count)
+                    while (done < count)
                     {
-                        int n = Math.Min(BLOK, count - feedLen), padded = (n + 15) / 16 * 16;
+                        int n = Math.Min(BLOK, count - done), padded = (n + 15) / 16 * 16;
                         for (int i = 0; i < padded; i += 16)
                         {
                             Buffer.BlockCopy(iv, 0, feed, i, 16);
@@ -34,8 +34,8 @@ namespace Calsalor.Core
                         }
                         ecb.TransformBlock(feed, 0, padded, stream, 0);
                         for (int i = 0; i < n; i++)
-                            output[feedLen + i] = (byte)(data[feedLen + i] ^ stream[i]);
-                        feedLen += n;
+                            output[done + i] = (byte)(data[done + i] ^ stream[i]);
+                        done += n;
                     }
                     return output;
                 }

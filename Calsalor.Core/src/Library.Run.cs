@@ -43,10 +43,10 @@ public sealed partial class Library
                     Cleanup(m);
                     _cleanedFor = m.Version;
                 }
-                if (!_coversFor && _clock.ElapsedMilliseconds - _coversTriedMs >= 600_000)
+                if (!_coversDone && _clock.ElapsedMilliseconds - _coversTriedMs >= 600_000)
                 {
                     _coversTriedMs = _clock.ElapsedMilliseconds;
-                    _coversFor = SyncCovers(m);
+                    _coversDone = SyncCovers(m);
                 }
                 var next = Next(m);
                 if (next == null)

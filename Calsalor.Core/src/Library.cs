@@ -54,7 +54,7 @@ public sealed partial class Library : IDisposable
     byte[]? _key;
     string? _keyId;
     string? _cleanedFor;
-    bool _coversFor;
+    bool _coversDone;
     string? _message;
     DateTime? _checkedAt;
     int _total, _done;
@@ -481,7 +481,7 @@ public sealed partial class Library : IDisposable
             SetState(_state, r.Error ?? "Paket bilgisi alınamadı; tekrar denenecek.");
             return;
         }
-        var m = ((JToken)r.Body!).ToObject<Manifest>()!;
+        var m = r.Body!.ToObject<Manifest>()!;
         Clock.ServerSeen(m.ServerNow);
         // The archive field is cleared before the manifest is written to paket.json.
         m.Media.Archive = null; // anahtar hiçbir zaman diske düşmez
@@ -504,7 +504,7 @@ public sealed partial class Library : IDisposable
         if (changed)
         {
             Log.Info($"Yeni paket: {m.Version}, {m.Albums.Count} albüm, {m.Tracks.Count} şarkı");
-            _coversFor = false;
+            _coversDone = false;
             // Resetting the cover timer makes covers for the new package retry at once.
             _coversTriedMs = -600_001;
             Changed?.Invoke();
@@ -804,7 +804,7 @@ public sealed partial class Library : IDisposable
                 }
                 var original = Path.GetExtension(a.CoverKey).ToLowerInvariant();
                 // Only .png and .webp keep their extension; every other cover is stored as .jpg.
-                var ext = original is ".png" or ".webp" ? Path.GetExtension(a.CoverKey).ToLowerInvariant() : ".jpg";
+                var ext = original is ".png" or ".webp" ? original : ".jpg";
                 var dest = Path.Combine(CoverDir, a.Id + ext);
                 try
                 {
