@@ -15,11 +15,11 @@ namespace Calsalor.Core
     {
         public sealed class Event
         {
-            [Newtonsoft.Json.JsonProperty("t")] public long T { get; set; }
-            [Newtonsoft.Json.JsonProperty("k")] public string K { get; set; } = "";
-            [Newtonsoft.Json.JsonProperty("s", NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)] public string S { get; set; }
-            [Newtonsoft.Json.JsonProperty("a", NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)] public string A { get; set; }
-            [Newtonsoft.Json.JsonProperty("g", NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)] public string G { get; set; }
+            [Newtonsoft.Json.JsonProperty("t")] public long At { get; set; }
+            [Newtonsoft.Json.JsonProperty("k")] public string Kind { get; set; } = "";
+            [Newtonsoft.Json.JsonProperty("s", NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)] public string Song { get; set; }
+            [Newtonsoft.Json.JsonProperty("a", NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)] public string Album { get; set; }
+            [Newtonsoft.Json.JsonProperty("g", NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)] public string Genre { get; set; }
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace Calsalor.Core
         static string _lastState;
         static Timer _saveTimer;
         static Timer _sendTimer;
-        static System.Func<string> _token;
+        static Func<string> _token;
         static int _sending;
 
         static string Clip(string s, int n)
@@ -62,17 +62,17 @@ namespace Calsalor.Core
                 long cutoff = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - KeepMs;
                 // Checking only the oldest event is enough, because events are added in time
                 // order.
-                if (_queue.Count > Max || _queue[0].T < cutoff)
-                    _queue = _queue.Where(x => x.T >= cutoff).Reverse().Take(Max).Reverse().ToList();
+                if (_queue.Count > Max || _queue[0].At < cutoff)
+                    _queue = _queue.Where(x => x.At >= cutoff).Reverse().Take(Max).Reverse().ToList();
                 // Her kayıtta diske yazmak yerine 5 sn sonra tek seferde kaydet.
-                if (_saveTimer == null) _saveTimer = new System.Threading.Timer(_ => SaveNow(), null, 5000, Timeout.Infinite);
+                if (_saveTimer == null) _saveTimer = new Timer(_ => SaveNow(), null, 5000, Timeout.Infinite);
             }
         }
 
         public static void Song(string title, string album, string genre)
         {
             string t = Clip(title, 300);
-            if (t != null) Add(new Event { T = Clock.Now(), K = "m", S = t, A = Clip(album, 300), G = Clip(genre, 200) });
+            if (t != null) Add(new Event { At = Clock.Now(), Kind = "m", Song = t, Album = Clip(album, 300), Genre = Clip(genre, 200) });
         }
 
         public static void State(bool on)
@@ -85,7 +85,7 @@ namespace Calsalor.Core
                 if (_lastState == k) return;
                 _lastState = k;
             }
-            Add(new Event { T = Clock.Now(), K = k });
+            Add(new Event { At = Clock.Now(), Kind = k });
         }
 
         public static void Flush()

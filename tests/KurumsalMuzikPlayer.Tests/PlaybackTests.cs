@@ -63,7 +63,7 @@ namespace KurumsalMuzikPlayer.Tests
                 Assert.True(TestData.WaitFor(() => History.Recent(1).FirstOrDefault()?.Title == (string)p.Snapshot()["title"], 5000));
                 var queue = (List<PlayLog.Event>)typeof(PlayLog).GetField("_queue", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 // the song goes to the play log just after the history row is written
-                Assert.True(TestData.WaitFor(() => queue.ToArray().Any(e => e.K == "m" && e.S == (string)s["title"]), 3000));
+                Assert.True(TestData.WaitFor(() => queue.ToArray().Any(e => e.Kind == "m" && e.Song == (string)s["title"]), 3000));
             }
             finally { p.Stop(); }
         }
@@ -175,7 +175,7 @@ namespace KurumsalMuzikPlayer.Tests
             Assert.Contains(server.Logs.Last(), e => (string)e["s"] == "Deneme Şarkı");
             Assert.Empty(queue);
 
-            lock (queue) queue.Add(new PlayLog.Event { T = Clock.Now(), K = "?" });
+            lock (queue) queue.Add(new PlayLog.Event { At = Clock.Now(), Kind = "?" });
             PlayLog.Flush();
             Assert.Equal(before + 1, server.Logs.Count);
             Assert.Empty(queue);
@@ -193,7 +193,7 @@ namespace KurumsalMuzikPlayer.Tests
             }
             send.Wait();
             Assert.Contains(server.Logs.Last(), e => (string)e["s"] == "Gönderilen");
-            Assert.Contains(queue, e => e.S == "Yeni Şarkı");
+            Assert.Contains(queue, e => e.Song == "Yeni Şarkı");
             PlayLog.StopSending();
         }
 
