@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
@@ -45,10 +46,10 @@ namespace Calsalor.Core
         }
 
         // extraArgs: oynatma seçenekleri — sabit seçeneklerin ardına eklenir.
-        public void Start(System.Collections.Generic.IEnumerable<string> extraArgs)
+        public void Start(IEnumerable<string> extraArgs)
         {
             _stopping = false;
-            var args = new System.Collections.Generic.List<string>
+            var args = new List<string>
             {
                 "--no-config", "--idle=yes", "--no-video", "--audio-display=no",
                 "--no-terminal", "--force-window=no", "--cache=yes", "--cache-secs=60",

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Security;
@@ -29,7 +30,7 @@ namespace Calsalor.Core
         const int Max = 5000;   // Sınırsız büyümesin diye
         const int Batch = 2000; // Tek istekte gönderilen en fazla kayıt
 
-        static string FilePath { get { return System.IO.Path.Combine(AppPaths.DataDir, "kayit-kuyrugu.json"); } }
+        static string FilePath { get { return Path.Combine(AppPaths.DataDir, "kayit-kuyrugu.json"); } }
 
         static readonly object Gate = new object();
         /// <summary>
