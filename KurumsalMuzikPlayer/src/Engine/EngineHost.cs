@@ -65,8 +65,7 @@ namespace KurumsalMuzikPlayer.Engine
             Log.Info("Motor başladı: " + AppInfo.Describe());
 
             string exe = System.Windows.Forms.Application.ExecutablePath;
-            string mpvExe = System.IO.Path.Combine(
-                System.IO.Path.GetDirectoryName(exe), "mpv", "mpv.exe");
+            string mpvExe = Path.Combine(Path.GetDirectoryName(exe), "mpv", "mpv.exe");
             // Runs before the player is created, so an mpv left over from an earlier run cannot
             // hold the audio device or the socket.
             MpvClient.KillOrphans(mpvExe);
@@ -141,7 +140,7 @@ namespace KurumsalMuzikPlayer.Engine
             // Runs on the UI thread, so a stale timestamp means the message loop is blocked.
             _heartbeat.Tick += delegate { Interlocked.Exchange(ref _lastBeatMs, _clock.ElapsedMilliseconds); };
             _heartbeat.Start();
-            var watch = new System.Threading.Thread(StallWatch)
+            var watch = new Thread(StallWatch)
             {
                 IsBackground = true,
                 Name = "motor-bekci"
@@ -300,8 +299,7 @@ namespace KurumsalMuzikPlayer.Engine
 
         private void OnUiCommand(JObject m)
         {
-            string t = (string)m["t"];
-            switch (t)
+            switch ((string)m["t"])
             {
                 case "login":
                     string username = (string)m["username"] ?? "";
@@ -309,10 +307,10 @@ namespace KurumsalMuzikPlayer.Engine
                     string branch = (string)m["branch"] ?? "";
                     // A faulted or cancelled login still answers the window with ok=false, so the
                     // window never waits forever for a login result.
-                    _session.LoginAsync(username, password, branch).ContinueWith(delegate(System.Threading.Tasks.Task<JObject> t2)
+                    _session.LoginAsync(username, password, branch).ContinueWith(delegate(System.Threading.Tasks.Task<JObject> login)
                     {
-                        var result = t2.Status == System.Threading.Tasks.TaskStatus.RanToCompletion
-                            ? t2.Result
+                        var result = login.Status == System.Threading.Tasks.TaskStatus.RanToCompletion
+                            ? login.Result
                             : new JObject { ["ok"] = false, ["error"] = "Giriş yapılamadı." };
                         result["t"] = "login-result";
                         _ui.Send(result);
@@ -376,11 +374,11 @@ namespace KurumsalMuzikPlayer.Engine
                 JObject state = _music.Snapshot();
                 state.Merge(_session.Describe());
                 Library lib;
-                Announcer announcers;
-                lock (_libraryGate) { lib = _library; announcers = _announcer; }
+                Announcer announcer;
+                lock (_libraryGate) { lib = _library; announcer = _announcer; }
                 state["library"] = lib?.Describe();
                 state["updateReady"] = Updater.ReadyVersion();
-                state["schedule"] = announcers?.Schedule();
+                state["schedule"] = announcer?.Schedule();
 
                 state["history"] = new JArray(History.Recent(40).Select(h => new JObject
                 {
@@ -421,7 +419,7 @@ namespace KurumsalMuzikPlayer.Engine
             long worst = 0;
             while (true)
             {
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
                 long gap = _clock.ElapsedMilliseconds - Interlocked.Read(ref _lastBeatMs);
                 if (gap > StallWarnMs)
                 {
@@ -445,15 +443,13 @@ namespace KurumsalMuzikPlayer.Engine
 
         private string Report()
         {
-            string summary =
-                "çalışma " + _clock.Elapsed.ToString(@"d\.hh\:mm") +
+            return "çalışma " + _clock.Elapsed.ToString(@"d\.hh\:mm") +
                 ", motor takılması " + _stalls +
                 " (en uzun " + (_maxStallMs / 1000.0).ToString("0.0") + " sn), " +
                 "pencere en geç yanıt " + _ui.MaxPongMs + " ms, " +
                 "pencere yeniden açma " + _ui.Restarts + ", " +
                 "mpv yeniden başlatma " + _music.Restarts +
                 (_experiment != null ? " · deney: " + _experiment.Summary() : "");
-            return summary;
         }
 
         private void Shutdown()

@@ -91,7 +91,7 @@ namespace KurumsalMuzikPlayer.Engine
                 {
                     if (!_running) return;
                     _tick = new System.Threading.Timer(delegate { Tick(); }, null, 0, 2000);
-                    _watchdog = new System.Threading.Timer(delegate { var a = Watchdog(); }, null, 10000, 10000);
+                    _watchdog = new System.Threading.Timer(delegate { _ = Watchdog(); }, null, 10000, 10000);
                 }
             });
         }

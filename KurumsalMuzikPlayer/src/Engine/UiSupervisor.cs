@@ -47,8 +47,8 @@ namespace KurumsalMuzikPlayer.Engine
 
         public void Start()
         {
-            new System.Threading.Thread(AcceptLoop) { IsBackground = true, Name = "pencere-boru" }.Start();
-            new System.Threading.Thread(WatchLoop) { IsBackground = true, Name = "pencere-bekci" }.Start();
+            new Thread(AcceptLoop) { IsBackground = true, Name = "pencere-boru" }.Start();
+            new Thread(WatchLoop) { IsBackground = true, Name = "pencere-bekci" }.Start();
         }
 
         private void AcceptLoop()
