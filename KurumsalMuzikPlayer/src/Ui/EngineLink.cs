@@ -60,12 +60,11 @@ namespace KurumsalMuzikPlayer.Ui
                         Log.Warn("Motor çalışmıyor; başlatılıyor");
                         try
                         {
-                            var self = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+                            var self = Process.GetCurrentProcess().MainModule.FileName;
                             // This argument is not the exact "--ui" flag, so the new process runs
                             // as the engine.
                             var si = new ProcessStartInfo(self, "--ui-acik") { UseShellExecute = false };
-                            var p = System.Diagnostics.Process.Start(si);
-                            p?.Dispose();
+                            Process.Start(si)?.Dispose();
                         }
                         catch (Exception ex)
                         {
@@ -84,7 +83,7 @@ namespace KurumsalMuzikPlayer.Ui
                 channel.Closed += gone.Set;
                 channel.Start("motor");
 
-                channel.Send(new JObject { ["t"] = "hello", ["role"] = "ui", ["pid"] = System.Diagnostics.Process.GetCurrentProcess().Id });
+                channel.Send(new JObject { ["t"] = "hello", ["role"] = "ui", ["pid"] = Process.GetCurrentProcess().Id });
                 // Published only after the hello is sent, so Send from other threads cannot go out
                 // ahead of it. A Close that came before it found no channel, so it is closed here.
                 lock (_gate)

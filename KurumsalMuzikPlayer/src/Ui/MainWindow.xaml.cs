@@ -64,9 +64,9 @@ public partial class MainWindow : Window
 
         var scale = WindowPlacement.Restore(this);
         // 1040×610 is the design size in the XAML. The scale is the ratio to it, and the same
-        // ratio is saved from Scaler.ActualWidth / 1040.
-        Scaler.Width = 1040 * scale;
-        Scaler.Height = 610 * scale;
+        // ratio is saved from Scaler.ActualWidth / DesignWidth.
+        Scaler.Width = WindowFrame.DesignWidth * scale;
+        Scaler.Height = WindowFrame.DesignHeight * scale;
 
         SourceInitialized += (_, _) => WindowFrame.Attach(this);
 
@@ -83,14 +83,14 @@ public partial class MainWindow : Window
 
         // Debounce: placement is saved once, 1 s after the last move or resize.
         var placement = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        placement.Tick += (_, _) => { placement.Stop(); WindowPlacement.Save(this, Scaler.ActualWidth / 1040); };
+        placement.Tick += (_, _) => { placement.Stop(); WindowPlacement.Save(this, Scaler.ActualWidth / WindowFrame.DesignWidth); };
         LocationChanged += (_, _) => { placement.Stop(); placement.Start(); };
         SizeChanged += (_, _) => { placement.Stop(); placement.Start(); };
         // Closing only hides the window to the tray. It really closes only when Quit has set
         // _quitting. Placement is saved in both cases.
         Closing += (_, e) =>
         {
-            WindowPlacement.Save(this, Scaler.ActualWidth / 1040);
+            WindowPlacement.Save(this, Scaler.ActualWidth / WindowFrame.DesignWidth);
             if (_quitting) return;
             e.Cancel = true;
             Hide();
@@ -601,9 +601,9 @@ public partial class MainWindow : Window
         Header("AKIŞ", "Yayın akışı", "Her gün bu akış çalar. Web sitesinden düzenlenir (soldaki \"Akışı düzenle\"); değişiklik en geç bir saatte buraya gelir.");
         var slots = (s["slots"] as JArray)?.OfType<JObject>().OrderBy(o => (int?)o["hour"] ?? 0).ToList() ?? [];
         var archive = s["archive"] as JObject;
-        var genreColors = new Dictionary<string, JObject>();
+        var genreCounts = new Dictionary<string, JObject>();
         foreach (var g in (archive?["genres"] as JArray)?.OfType<JObject>() ?? [])
-            genreColors[(string?)g["name"] ?? ""] = g;
+            genreCounts[(string?)g["name"] ?? ""] = g;
         var minute = (int?)s["minute"] ?? 0;
         var beforeFirst = slots.Count > 0 && minute < ((int?)slots[0]["hour"] ?? 0) * 60;
 
@@ -642,7 +642,7 @@ public partial class MainWindow : Window
 
             var texts = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             texts.Children.Add(new TextBlock { Text = name, FontSize = 16, FontWeight = FontWeights.SemiBold });
-            var count = genreColors.TryGetValue(name, out var g) ? g : null;
+            var count = genreCounts.TryGetValue(name, out var g) ? g : null;
             texts.Children.Add(new TextBlock
             {
                 Text = count == null ? "Tarz modu · karışık"

@@ -27,7 +27,7 @@ namespace KurumsalMuzikPlayer.Ui
                 // and only tints what lies below.
                 pixels[i * 4 + 3] = (byte)rnd.Next(20, 70);
             }
-            var bmp = BitmapSource.Create(128, 128, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, pixels, 128 * 4);
+            var bmp = BitmapSource.Create(128, 128, 96, 96, PixelFormats.Bgra32, null, pixels, 128 * 4);
             // Frozen bitmaps and brushes can be shared from a static field across elements and
             // threads.
             bmp.Freeze();
@@ -36,32 +36,31 @@ namespace KurumsalMuzikPlayer.Ui
             return brush;
         }
 
-        public static System.Windows.Media.Color? ParseColor(string? hex)
+        public static Color? ParseColor(string? hex)
         {
             if (string.IsNullOrEmpty(hex)) return null;
             // Any string ColorConverter rejects yields null instead of throwing, so bad colours
             // from settings fall back silently.
-            try { return (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex)!; }
+            try { return (Color)ColorConverter.ConvertFromString(hex)!; }
             catch { return null; }
         }
 
-        public static System.Windows.Media.Brush? Solid(string? hex)
+        public static Brush? Solid(string? hex)
         {
             if (ParseColor(hex) is not { } c) return null;
-            return Frozen(new System.Windows.Media.SolidColorBrush(c));
+            return Frozen(new SolidColorBrush(c));
         }
 
-        public static System.Windows.Media.Brush? Gradient(string? from, string? to)
+        public static Brush? Gradient(string? from, string? to)
         {
             // A missing or invalid start colour falls back to a fixed dark brown; a missing end
             // colour gives a flat brush in the start colour.
-            var a = ParseColor(from) ?? System.Windows.Media.Color.FromRgb(42, 38, 35);
+            var a = ParseColor(from) ?? Color.FromRgb(42, 38, 35);
             var b = ParseColor(to) ?? a;
-            var brush = new System.Windows.Media.LinearGradientBrush(a, b, new System.Windows.Point(0, 0), new System.Windows.Point(1, 1));
-            return Frozen(brush);
+            return Frozen(new LinearGradientBrush(a, b, new Point(0, 0), new Point(1, 1)));
         }
 
-        private static T Frozen<T>(T f) where T : System.Windows.Freezable { f.Freeze(); return f; }
+        private static T Frozen<T>(T f) where T : Freezable { f.Freeze(); return f; }
 
         private static readonly System.Collections.Generic.Dictionary<string, ImageSource> Cache = new();
         private static readonly System.Collections.Generic.Dictionary<string, ImageSource?> AmbientCache = new();
@@ -114,7 +113,7 @@ namespace KurumsalMuzikPlayer.Ui
                 bi.UriSource = new Uri(path);
                 bi.EndInit();
 
-                var src = new FormatConvertedBitmap(bi, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+                var src = new FormatConvertedBitmap(bi, PixelFormats.Bgra32, null, 0);
                 var small = new byte[6 * 6 * 4]; src.CopyPixels(small, 24, 0);
                 const int R = 48;
                 var big = new byte[R * R * 4];
@@ -124,7 +123,7 @@ namespace KurumsalMuzikPlayer.Ui
                         // Pixel-centre mapping: output pixel 0 maps to 0.5*6/48-0.5 = -0.4375,
                         // clamped to source 0, and pixel 47 maps to 5.4375, clamped to 5, so the
                         // edges repeat the outer source pixels.
-                        double sx = (ox + 0.5) * 6.0 / R - 0.5, sy = (oy + 0.5) * 6.0 / 48 - 0.5;
+                        double sx = (ox + 0.5) * 6.0 / R - 0.5, sy = (oy + 0.5) * 6.0 / R - 0.5;
                         int x0 = Math.Max(0, (int)Math.Floor(sx)), y0 = Math.Max(0, (int)Math.Floor(sy));
                         int x1 = Math.Min(5, x0 + 1), y1 = Math.Min(5, y0 + 1);
                         // Clamping the weights to [0,1] keeps the blend inside the four neighbours
@@ -140,9 +139,8 @@ namespace KurumsalMuzikPlayer.Ui
                         // through the background.
                         big[(oy * R + ox) * 4 + 3] = 255;
                     }
-                var shotImg = BitmapSource.Create(R, R, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, big, R * 4);
-                shotImg.Freeze();
-                shot = shotImg;
+                shot = BitmapSource.Create(R, R, 96, 96, PixelFormats.Bgra32, null, big, R * 4);
+                shot.Freeze();
             }
             catch { }
             // Like the cover cache, this cache is cleared outright past 100 entries, and null

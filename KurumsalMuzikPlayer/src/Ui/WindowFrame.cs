@@ -110,7 +110,7 @@ namespace KurumsalMuzikPlayer.Ui
         {
             var h = new WindowInteropHelper(w).Handle;
             if (h == IntPtr.Zero) return;
-            (w.Content as System.Windows.UIElement)?.InvalidateVisual();
+            (w.Content as UIElement)?.InvalidateVisual();
             // RDW_FRAME also repaints the non-client area, so the title bar and border are redrawn
             // along with the content.
             RedrawWindow(h, IntPtr.Zero, IntPtr.Zero, RDW_INVALIDATE | RDW_ERASE | RDW_ALLCHILDREN | RDW_UPDATENOW | RDW_FRAME);

@@ -23,7 +23,7 @@ namespace KurumsalMuzikPlayer.Ui
             var saved = JsonFile.Read<Saved>(FilePath);
             // A missing file or a zero or negative stored scale falls back to 1.0 before being
             // fitted to the current work area.
-            var scale = WindowFrame.FitScale(saved?.Scale is { } s && s > 0 ? saved.Scale : 1.0);
+            var scale = WindowFrame.FitScale(saved?.Scale is { } s && s > 0 ? s : 1.0);
             if (saved is null) return scale;
             var screen = new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop,
                                   SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
